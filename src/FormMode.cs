@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+
+using TIAPI.IntegrationToolSDK;
+using TIAPI.Utilities.CryptoUtil;
+
+namespace Tool
+{
+    /// <summary>
+    /// Tells the connection form whether to create a connection or edit one.
+    /// </summary>
+    public enum FormMode
+    {
+        NewConnection,
+        EditConnection
+    }
+}
