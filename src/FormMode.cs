@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 
 using TIAPI.IntegrationToolSDK;
-using TIAPI.Utilities.CryptoUtil;
 
 namespace Tool
 {

@@ -1,6 +1,5 @@
 using CodelessPlatforms.ToolSchemaBuilder;
 using TIAPI.SchemaGenerator;
-using Tool.Helpers;
 
 namespace Tool.ComplexProperties
 {

@@ -9,7 +9,6 @@ using TIAPI.SchemaGenerator;
 // SUpporting classes
 using Tool.ComplexProperties;
 
-using Tool.Helpers;
 using CodelessPlatforms.ToolSchemaBuilder;
 
 using System.Xml.Serialization;
