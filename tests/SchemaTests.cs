@@ -39,6 +39,10 @@ namespace Tool.Tests
             Assert.Equal("SupplementaryReference MaxMessageCount! AcknowledgeMessages DestinationAddress", Fields(retrieve.GetOperationSchema(false)));
             Assert.Equal("SupplementaryReference MessageId MbStorageId SourceAddress DestinationAddress ArrivalTime MessageContents", Fields(retrieve.GetOperationSchema(true)));
 
+            RetrieveDeliveryOperationProcessor delivery = new RetrieveDeliveryOperationProcessor();
+            Assert.Equal("SupplementaryReference MaxMessageCount! AcknowledgeMessages DestinationAddress", Fields(delivery.GetOperationSchema(false)));
+            Assert.Equal("SupplementaryReference MessageId MbStorageId SourceAddress DestinationAddress ArrivalTime MessageContents OriginalMessageId", Fields(delivery.GetOperationSchema(true)));
+
             AckMessagesOperationProcessor ack = new AckMessagesOperationProcessor();
             Assert.Equal("SupplementaryReference MbStorageId", Fields(ack.GetOperationSchema(false)));
             Assert.Equal("SupplementaryReference StatusCode StatusMessage AckCount AcknowledgedIds* AcknowledgedIds/MbStorageId", Fields(ack.GetOperationSchema(true)));

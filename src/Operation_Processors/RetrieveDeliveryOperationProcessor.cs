@@ -11,7 +11,7 @@ namespace Tool.Operation_Processors
     /// This class handles the RetrieveDelivery operation. It reads delivery receipts through the
     /// same ReadMessages call and adds the id of the original message each receipt refers to.
     /// </summary>
-    class RetrieveDeliveryOperationProcessor
+    public class RetrieveDeliveryOperationProcessor
     {
         public XmlSchema GetOperationSchema(bool outputSchema)
         {
