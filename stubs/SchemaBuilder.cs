@@ -21,16 +21,12 @@ namespace TIAPI.SchemaGenerator
         public Property(string name, string friendlyName, string type, string defaultValue = null, string mandatory = null)
         {
             Name = name;
-            FriendlyName = friendlyName;
             Type = type;
-            DefaultValue = defaultValue;
             Mandatory = mandatory;
         }
 
         public string Name { get; private set; }
-        public string FriendlyName { get; private set; }
         public string Type { get; private set; }
-        public string DefaultValue { get; private set; }
         public string Mandatory { get; private set; }
     }
 
