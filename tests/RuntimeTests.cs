@@ -58,6 +58,9 @@ namespace Tool.Tests
                 + "</MaxMessageCount><AcknowledgeMessages /><DestinationAddress>" + destination + "</DestinationAddress></Message>";
         }
 
+        /// <summary>A retrieve record that leaves out every optional field.</summary>
+        private const string BareRetrieve = "<Message><MaxMessageCount>10</MaxMessageCount></Message>";
+
         private static XElement Output(IRuntimeInitialise runtime)
         {
             return XElement.Parse(((TCXMLData2)runtime.OutputData).OutputXML);
@@ -76,13 +79,14 @@ namespace Tool.Tests
         [Fact]
         public void SendMessageGivesMessageIdAndBalance()
         {
-            IRuntimeInitialise runtime = Run("SendMessage", Send("+44 7700 900123", "Hello"));
+            IRuntimeInitialise runtime = Run("SendMessage", Send("+44 7700 900123", "Hello")
+                + "<Message><DestinationAddress>+4401</DestinationAddress><Message>Only the required fields</Message></Message>");
 
             XElement message = Output(runtime).Element("Message");
             Assert.Equal("1", (string)message.Element("MessageId"));
             Assert.Equal("99", (string)message.Element("Balance"));
-            Assert.Equal(1, runtime.MessageCount);
-            Assert.Equal(1, _host.SuccessCount);
+            Assert.Equal(2, runtime.MessageCount);
+            Assert.Equal(2, _host.SuccessCount);
             Assert.Equal("Status ssSuccessful: Complete", _host.Events.Last(e => e.StartsWith("Status")));
         }
 
@@ -96,6 +100,7 @@ namespace Tool.Tests
             Assert.Equal(new[] { "First to A" }, Values(runtime, "MessageContents"));
             Assert.Equal(1, runtime.MessageCount);
             Assert.Equal(new[] { "To B", "First to A", "Second to A" }, Values(Run("RetrieveMessages", Retrieve("10")), "MessageContents"));
+            Assert.Equal(3, Run("RetrieveMessages", BareRetrieve).MessageCount);
         }
 
         [Fact]
@@ -107,6 +112,7 @@ namespace Tool.Tests
 
             Assert.Equal(new[] { "2" }, Values(runtime, "OriginalMessageId"));
             Assert.Equal(new[] { "+4402" }, Values(runtime, "SourceAddress"));
+            Assert.Equal(new[] { "2" }, Values(Run("RetrieveDelivery", BareRetrieve), "OriginalMessageId"));
         }
 
         [Fact]
@@ -119,6 +125,7 @@ namespace Tool.Tests
             Assert.Equal(new[] { "1" }, Values(runtime, "MbStorageId"));
             Assert.Equal(new[] { "1" }, Values(runtime, "AckCount"));
             Assert.Equal(new[] { "Two" }, Values(Run("RetrieveMessages", Retrieve("10")), "MessageContents"));
+            Assert.Equal(new[] { "1" }, Values(Run("AckMessages", "<Message><MbStorageId>2</MbStorageId></Message>"), "AckCount"));
         }
 
         [Fact]

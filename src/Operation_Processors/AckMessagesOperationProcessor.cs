@@ -64,9 +64,9 @@ namespace Tool.Operation_Processors
             {
                 //Process 
                 errorMessage = "The SupplementaryReference must be a string.";
-                // If no SupplementaryReference property is present, FirstOrDefault returns null
-                // and .Value throws. The catch then reports it using the message set just above.
-                supplementaryReference = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "SupplementaryReference").Value;
+                // If no SupplementaryReference property is present, it is null and is left out of
+                // the response below.
+                supplementaryReference = requestObject.LinkedProperties.Where(x => x.Name == "SupplementaryReference").Select(x => x.Value).FirstOrDefault();
 
                 // errorMessage is reassigned before each parse, so the catch reports whichever
                 // field was being read when the failure happened.

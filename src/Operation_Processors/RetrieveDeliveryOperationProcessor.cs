@@ -71,9 +71,8 @@ namespace Tool.Operation_Processors
             {
                 //Process 
                 errorMessage = "The SupplementaryReference must be a string.";
-                // A missing SupplementaryReference throws when .Value is read. The catch reports
-                // it as the string error set just above.
-                supplementaryReference = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "SupplementaryReference").Value;
+                // A missing SupplementaryReference gives null, as an empty one does.
+                supplementaryReference = requestObject.LinkedProperties.Where(x => x.Name == "SupplementaryReference").Select(x => x.Value).FirstOrDefault();
                 
                 errorMessage = "The MaxMessageCount must be an integer.";
                 // A null value converts to 0. Non-numeric or out-of-range text throws and is
@@ -82,10 +81,10 @@ namespace Tool.Operation_Processors
                 
                 errorMessage = "The AcknowledgeMessages must be a boolean.";
                 // Only "True" or "False" in any letter case parse; null gives false.
-                ackMessages = Convert.ToBoolean(requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "AcknowledgeMessages").Value);
+                ackMessages = Convert.ToBoolean(requestObject.LinkedProperties.Where(x => x.Name == "AcknowledgeMessages").Select(x => x.Value).FirstOrDefault());
                
                 errorMessage = "The DestinationAddress must be a string.";
-                destinationAddress = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "DestinationAddress").Value;
+                destinationAddress = requestObject.LinkedProperties.Where(x => x.Name == "DestinationAddress").Select(x => x.Value).FirstOrDefault();
 
             }
             catch(Exception e)

@@ -67,9 +67,9 @@ namespace Tool.Operation_Processors
             {
                 //Process 
                 errorMessage = "The SupplementaryReference must be a string.";
-                // Each lookup dereferences FirstOrDefault(...).Value, so a missing property throws
-                // here. The catch reports it with the errorMessage set just above.
-                supplementaryReference = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "SupplementaryReference").Value;
+                // An absent optional property gives null. A failure here is reported by the catch
+                // with the errorMessage set just above.
+                supplementaryReference = requestObject.LinkedProperties.Where(x => x.Name == "SupplementaryReference").Select(x => x.Value).FirstOrDefault();
 
                 errorMessage = "The MaxMessageCount must be an integer.";
                 // Convert.ToInt32 turns a null string into 0. Text that is not a number, or a
@@ -79,10 +79,10 @@ namespace Tool.Operation_Processors
                 errorMessage = "The AcknowledgeMessages must be a boolean.";
                 // Convert.ToBoolean accepts only "True" or "False" in any letter case, and treats
                 // null as false.
-                ackMessages = Convert.ToBoolean(requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "AcknowledgeMessages").Value);
+                ackMessages = Convert.ToBoolean(requestObject.LinkedProperties.Where(x => x.Name == "AcknowledgeMessages").Select(x => x.Value).FirstOrDefault());
 
                 errorMessage = "The DestinationAddress must be a string.";
-                destinationAddress = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "DestinationAddress").Value;
+                destinationAddress = requestObject.LinkedProperties.Where(x => x.Name == "DestinationAddress").Select(x => x.Value).FirstOrDefault();
 
             }
             catch (Exception e)

@@ -71,14 +71,13 @@ namespace Tool.Operation_Processors
             MessageSender sender = new MessageSender(Crutil.Decrypt(connectionProperties.GetField("Username")), Crutil.Decrypt(connectionProperties.GetField("Password")));
             int objectCount = 0;
 
-            // FirstOrDefault still dereferences Value, so an absent optional property throws
-            // NullReferenceException; only a present property with a null value reaches the null
-            // checks below.
-            string supplementaryReference = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "SupplementaryReference").Value;
-            string sourceAddress = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "SourceAddress").Value;
+            // An absent optional property, like a present one without a value, gives null and
+            // reaches the null checks below.
+            string supplementaryReference = requestObject.LinkedProperties.Where(x => x.Name == "SupplementaryReference").Select(x => x.Value).FirstOrDefault();
+            string sourceAddress = requestObject.LinkedProperties.Where(x => x.Name == "SourceAddress").Select(x => x.Value).FirstOrDefault();
             string destinationAddress = requestObject.LinkedProperties.Where(x => x.Name == "DestinationAddress").First().Value;
             string message = requestObject.LinkedProperties.Where(x => x.Name == "Message").First().Value;
-            string deliveryRece = requestObject.LinkedProperties.FirstOrDefault(x => x.Name == "DeliveryReceipt").Value;
+            string deliveryRece = requestObject.LinkedProperties.Where(x => x.Name == "DeliveryReceipt").Select(x => x.Value).FirstOrDefault();
 
 
             if (sourceAddress != null) {
