@@ -121,12 +121,12 @@ namespace Tool
                     resCount = sendProcessor.PerformSend(connectionProperties, requestObject, responseObject);
                     break;
                 case "RetrieveMessages":
-                    RetrieveMessagesOperationProcessor retriveMessagesProcessor = new RetrieveMessagesOperationProcessor();
-                    resCount = retriveMessagesProcessor.PerformRetrieve(connectionProperties, requestObject, responseObject);
+                    RetrieveMessagesOperationProcessor retrieveMessagesProcessor = new RetrieveMessagesOperationProcessor();
+                    resCount = retrieveMessagesProcessor.PerformRetrieve(connectionProperties, requestObject, responseObject);
                     break;
                 case "RetrieveDelivery":
-                    RetrieveDeliveryOperationProcessor retriveDeliveryProcessor = new RetrieveDeliveryOperationProcessor();
-                    resCount = retriveDeliveryProcessor.PerformRetrieve(connectionProperties, requestObject, responseObject);
+                    RetrieveDeliveryOperationProcessor retrieveDeliveryProcessor = new RetrieveDeliveryOperationProcessor();
+                    resCount = retrieveDeliveryProcessor.PerformRetrieve(connectionProperties, requestObject, responseObject);
                     break;
                 case "AckMessages":
                     AckMessagesOperationProcessor ackMessagesProcessor = new AckMessagesOperationProcessor();

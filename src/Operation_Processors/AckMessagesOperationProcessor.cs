@@ -53,7 +53,7 @@ namespace Tool.Operation_Processors
             string password = Crutil.Decrypt(connectionProperties.GetField("Password"));
 
             // Init the api class
-            MessageReader ticketReader = new MessageReader(username, password);
+            MessageReader messageReader = new MessageReader(username, password);
 
             string errorMessage = "";
 
@@ -90,7 +90,7 @@ namespace Tool.Operation_Processors
             AckMessagesResult ackMessagesResult = null;
             try
             {
-                ackMessagesResult = ticketReader.AckMessages(ackArray);
+                ackMessagesResult = messageReader.AckMessages(ackArray);
             }
             catch(Exception e)
             {
@@ -125,9 +125,9 @@ namespace Tool.Operation_Processors
                 DataObject ackArrayObj = responseObject.CreateDataObject("AcknowledgedIds");
                 // Only the ids the API reports as acknowledged are listed, and these can differ
                 // from the requested ids.
-                foreach (long mess in ackMessagesResult.AcknowledgedIds)
+                foreach (long acknowledgedId in ackMessagesResult.AcknowledgedIds)
                 {
-                    ackArrayObj.AddPropertyAssignment("MbStorageId", Convert.ToString(mess));
+                    ackArrayObj.AddPropertyAssignment("MbStorageId", Convert.ToString(acknowledgedId));
                 }
                 returnObj.AddDataObject(ackArrayObj);
 

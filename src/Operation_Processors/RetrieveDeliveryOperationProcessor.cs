@@ -56,7 +56,7 @@ namespace Tool.Operation_Processors
             String password = Crutil.Decrypt(connectionProperties.GetField("Password"));
 
             // Init the api class
-            MessageReader ticketReader = new MessageReader(username, password);
+            MessageReader messageReader = new MessageReader(username, password);
 
             int messageCount = 0;
             
@@ -100,7 +100,7 @@ namespace Tool.Operation_Processors
             }
             
             // Read the delivery receipts
-            ReadMessagesResult recMessagesResult = ticketReader.ReadMessages(maxMessageCount, ackMessages, destinationAddress, false, true);
+            ReadMessagesResult recMessagesResult = messageReader.ReadMessages(maxMessageCount, ackMessages, destinationAddress, false, true);
 
             // Only status 0 counts as success. Any other code is passed on as the error code,
             // converted to int.

@@ -52,7 +52,7 @@ namespace Tool.Operation_Processors
             string password = Crutil.Decrypt(connectionProperties.GetField("Password"));
 
             // Init the api class
-            MessageReader ticketReader = new MessageReader(username, password);
+            MessageReader messageReader = new MessageReader(username, password);
 
             int messageCount = 0;
             
@@ -99,7 +99,7 @@ namespace Tool.Operation_Processors
 
             // The two trailing flags select incoming messages (true) and exclude delivery receipts
             // (false). RetrieveDelivery passes them the other way round.
-            ReadMessagesResult recMessagesResult = ticketReader.ReadMessages(maxMessageCount, ackMessages, destinationAddress, true, false);
+            ReadMessagesResult recMessagesResult = messageReader.ReadMessages(maxMessageCount, ackMessages, destinationAddress, true, false);
 
             if (recMessagesResult.StatusCode == 0)
             {

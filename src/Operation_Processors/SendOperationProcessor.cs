@@ -77,7 +77,7 @@ namespace Tool.Operation_Processors
             string sourceAddress = requestObject.LinkedProperties.Where(x => x.Name == "SourceAddress").Select(x => x.Value).FirstOrDefault();
             string destinationAddress = requestObject.LinkedProperties.Where(x => x.Name == "DestinationAddress").First().Value;
             string message = requestObject.LinkedProperties.Where(x => x.Name == "Message").First().Value;
-            string deliveryRece = requestObject.LinkedProperties.Where(x => x.Name == "DeliveryReceipt").Select(x => x.Value).FirstOrDefault();
+            string deliveryReceiptText = requestObject.LinkedProperties.Where(x => x.Name == "DeliveryReceipt").Select(x => x.Value).FirstOrDefault();
 
 
             if (sourceAddress != null) {
@@ -103,11 +103,11 @@ namespace Tool.Operation_Processors
             // Input arrives as text, so "true" or "False" parse in any case while "1" or "yes"
             // raise the boolean error below.
             bool deliveryReceipt;
-            if (deliveryRece != null)
+            if (deliveryReceiptText != null)
             {
                 try
                 {
-                    deliveryReceipt = bool.Parse(deliveryRece);
+                    deliveryReceipt = bool.Parse(deliveryReceiptText);
                 }
                 catch (System.Exception e)
                 {
