@@ -198,12 +198,12 @@ namespace Tool
 
                 _outputXmlStringData = _outputData.OutputXML.ToString();
                 _errorXmlStringData = _errorData.OutputXML.ToString();
-                _responseXmlStringData = xmlResponse.ToString();
+                _responseXmlStringData = xmlResponse;
 
                 _outputData.XmlSchema = outputSchema;
                 _errorData.XmlSchema = errorSchema;
 
-                //4. step complete and pass data on - change the status
+                // step complete and pass data on - change the status
                 _statusUpdater.UpdateStepStatusProgress(StepStatus.ssSuccessful, "Complete");
                 _logger.LogEvent(LogEventType.ltInformation, "Completed Processing", 0);
             }

@@ -47,8 +47,6 @@ namespace Tool.Operation_Processors
         /// </summary>
         public int ProcessRequest(ConnectionProperties connectionProperties, RequestObject requestObject, ResponseObject responseObject)
         {
-            int statusCode = 0;
-
             string username = Crutil.Decrypt(connectionProperties.GetField("Username"));
             string password = Crutil.Decrypt(connectionProperties.GetField("Password"));
 
@@ -145,7 +143,7 @@ namespace Tool.Operation_Processors
                        });
             }
             
-            return statusCode;
+            return 0;
         }
 
 

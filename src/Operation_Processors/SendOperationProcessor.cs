@@ -57,7 +57,7 @@ namespace Tool.Operation_Processors
                 objectSchema.AddProperty(new Property("DeliveryReceipt", "DeliveryReceipt", "string"));
             }
 
-            return XmlUtils.XmlSchemaFromString((objectSchema.XmlSchemaDocument.OuterXml));
+            return XmlUtils.XmlSchemaFromString(objectSchema.XmlSchemaDocument.OuterXml);
         }
 
         /// <summary>
